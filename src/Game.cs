@@ -145,9 +145,9 @@ namespace Test
             current_position -= scroll_speed * (float)e.Time;
             // Only the edge the text is moving toward is tested, so a speed of 0 never wraps and
             // the text stays where it stopped.
-            if (scroll_speed > 0 && current_position > initial_position)
+            if (scroll_speed < 0 && current_position > initial_position)
                 current_position = wraparound_position;
-            else if (scroll_speed < 0 && current_position < wraparound_position)
+            else if (scroll_speed > 0 && current_position < wraparound_position)
                 current_position = initial_position;
 
             GL.MatrixMode(MatrixMode.Projection);
