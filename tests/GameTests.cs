@@ -40,6 +40,7 @@ namespace Test
             });
             Game.Main();
             user.Wait();
+            Text("xdotool", "keyup Escape");
 
             Assert.Equal("OpenTK | Font rendering (advanced) 2: Fonts", name);
             Assert.Contains("Geometry: 1200x600", geometry);
@@ -98,6 +99,7 @@ namespace Test
                 Task user = EscapeOnceShown(window => { });
                 game.Run(30.0, 0.0);
                 user.Wait();
+                Text("xdotool", "keyup Escape");
             }
             Assert.False(game.Exists);
             Assert.Throws<ArgumentException>(() => Get<Font>(game, "printerFont72").Height);
@@ -189,13 +191,13 @@ namespace Test
             GL.Finish();
         }
 
-        // Presses the key in the window, runs the updates while it is held, then lets it go.
+        // Presses the key in the focused window as a user does, runs the updates while it is held, then lets it go.
         private static void Hold(Game game, Key key, string keysym, Action updates)
         {
-            Text("xdotool", "keydown --window " + Window(game) + " " + keysym);
+            Text("xdotool", "windowfocus --sync " + Window(game) + " keydown " + keysym);
             Until(game, () => game.Keyboard[key]);
             updates();
-            Text("xdotool", "keyup --window " + Window(game) + " " + keysym);
+            Text("xdotool", "keyup " + keysym);
             Until(game, () => !game.Keyboard[key]);
         }
 
@@ -220,7 +222,7 @@ namespace Test
                 }
                 finally
                 {
-                    Text("xdotool", "keydown --window " + window + " Escape");
+                    Text("xdotool", "windowfocus --sync " + window + " keydown Escape");
                 }
             });
         }
