@@ -90,7 +90,7 @@ namespace OpenTK.Graphics
             int height = (int)Math.Ceiling(rect.Height > 0 ? rect.Height : measured.Height);
 
             var block = new Block { Texture = GL.GenTexture() };
-            using (var bitmap = new Bitmap(Math.Max(width, 1), Math.Max(height, 1), System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            using (var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
             {
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
                 using (var brush = new SolidBrush(color))
