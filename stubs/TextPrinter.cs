@@ -80,34 +80,36 @@ namespace OpenTK.Graphics
         // alignment each line ends at the rect's right edge.
         private Block Draw(string text, Font font, Color color, RectangleF rect, TextAlignment alignment)
         {
-            var format = new StringFormat();
-            format.Alignment = alignment == TextAlignment.Far ? StringAlignment.Far : StringAlignment.Near;
-            SizeF measured;
-            using (var bitmap = new Bitmap(1, 1))
-            using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-                measured = graphics.MeasureString(text, font, rect.Width > 0 ? (int)rect.Width : int.MaxValue, format);
-            int width = (int)Math.Ceiling(rect.Width > 0 ? rect.Width : measured.Width);
-            int height = (int)Math.Ceiling(rect.Height > 0 ? rect.Height : measured.Height);
-
             var block = new Block { Texture = GL.GenTexture() };
-            using (var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
+            using (var format = new StringFormat())
             {
+                format.Alignment = alignment == TextAlignment.Far ? StringAlignment.Far : StringAlignment.Near;
+                SizeF measured;
+                using (var bitmap = new Bitmap(1, 1))
                 using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-                using (var brush = new SolidBrush(color))
+                    measured = graphics.MeasureString(text, font, rect.Width > 0 ? (int)rect.Width : int.MaxValue, format);
+                int width = (int)Math.Ceiling(rect.Width > 0 ? rect.Width : measured.Width);
+                int height = (int)Math.Ceiling(rect.Height > 0 ? rect.Height : measured.Height);
+
+                using (var bitmap = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
                 {
-                    graphics.Clear(Color.Transparent);
-                    graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
-                    graphics.DrawString(text, font, brush, new RectangleF(0, 0, bitmap.Width, bitmap.Height), format);
+                    using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                    using (var brush = new SolidBrush(color))
+                    {
+                        graphics.Clear(Color.Transparent);
+                        graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
+                        graphics.DrawString(text, font, brush, new RectangleF(0, 0, bitmap.Width, bitmap.Height), format);
+                    }
+                    BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
+                        ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                    GL.BindTexture(TextureTarget.Texture2D, block.Texture);
+                    GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
+                    GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
+                    GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, data.Width, data.Height, 0,
+                        OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, data.Scan0);
+                    bitmap.UnlockBits(data);
+                    block.Size = bitmap.Size;
                 }
-                BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height),
-                    ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                GL.BindTexture(TextureTarget.Texture2D, block.Texture);
-                GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);
-                GL.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)TextureMagFilter.Linear);
-                GL.TexImage2D(TextureTarget.Texture2D, 0, PixelInternalFormat.Rgba, data.Width, data.Height, 0,
-                    OpenTK.Graphics.OpenGL.PixelFormat.Bgra, PixelType.UnsignedByte, data.Scan0);
-                bitmap.UnlockBits(data);
-                block.Size = bitmap.Size;
             }
             return block;
         }
