@@ -31,16 +31,13 @@ namespace Test
         {
             string name = null, geometry = null;
             Bitmap screen = null;
-            Task user = EscapeOnceShown(window =>
+            RunToEscape(Game.Main, window =>
             {
                 name = Text("xdotool", "getwindowname " + window);
                 geometry = Text("xdotool", "getwindowgeometry " + window);
                 Thread.Sleep(1000);
                 screen = Screen(window);
             });
-            Game.Main();
-            user.Wait();
-            Text("xdotool", "keyup Escape");
 
             Assert.Equal("OpenTK | Font rendering (advanced) 2: Fonts", name);
             Assert.Contains("Geometry: 1200x600", geometry);
@@ -96,10 +93,7 @@ namespace Test
             Game game;
             using (game = new Game())
             {
-                Task user = EscapeOnceShown(window => { });
-                game.Run(30.0, 0.0);
-                user.Wait();
-                Text("xdotool", "keyup Escape");
+                RunToEscape(() => game.Run(30.0, 0.0), window => { });
             }
             Assert.False(game.Exists);
             Assert.Throws<ArgumentException>(() => Get<Font>(game, "printerFont72").Height);
@@ -210,10 +204,11 @@ namespace Test
             }
         }
 
-        // Waits for the window to show, lets look see it, then holds Escape down in it.
-        private static Task EscapeOnceShown(Action<string> look)
+        // Runs the program; once its window shows and look has seen it, Escape is held down in it
+        // until the run ends.
+        private static void RunToEscape(Action run, Action<string> look)
         {
-            return Task.Run(() =>
+            Task user = Task.Run(() =>
             {
                 string window = Text("xdotool", "search --sync --onlyvisible --name .");
                 try
@@ -225,6 +220,9 @@ namespace Test
                     Text("xdotool", "windowfocus --sync " + window + " keydown Escape");
                 }
             });
+            run();
+            user.Wait();
+            Text("xdotool", "keyup Escape");
         }
 
         private static string Window(Game game)
