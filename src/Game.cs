@@ -113,6 +113,8 @@ namespace Test
 
             if (printerFont71 != null) printerFont71.Dispose();
             if (printerFont72 != null) printerFont72.Dispose();
+
+            text.Dispose();
         }
 
         protected override void OnResize(EventArgs e)

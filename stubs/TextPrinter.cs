@@ -25,7 +25,7 @@ namespace OpenTK.Graphics
         Far
     }
 
-    public class TextPrinter
+    public class TextPrinter : IDisposable
     {
         private class Block
         {
@@ -74,6 +74,14 @@ namespace OpenTK.Graphics
 
             if (options == TextPrinterOptions.NoCache)
                 GL.DeleteTexture(block.Texture);
+        }
+
+        // Deletes the kept textures, while the window's GL context is still current.
+        public void Dispose()
+        {
+            foreach (Block block in blocks.Values)
+                GL.DeleteTexture(block.Texture);
+            blocks.Clear();
         }
 
         // Lines break at '\n' and wrap at rect.Width; a width or height of 0 sets no limit. With Far
