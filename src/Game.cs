@@ -72,9 +72,6 @@ namespace Test
             printerFont71 = new Font("Ubuntu Mono", size1, FontStyle.Bold);
             printerFont72 = new Font("Ubuntu Mono", size2, FontStyle.Bold);
 
-
-            FontFamily[] fonts = FontFamily.Families;
-
             GL.ClearColor(Color.MidnightBlue);
 
             // initial_position is still 0 here unless OnResize has already run, so the first
